@@ -99,13 +99,16 @@ namespace AccountName.SP13.ProjectName.Features.Feature1
                             // feature and master URL as every subsite.
                             foreach (SPWeb subWeb in site.AllWebs)
                             {
-                                subWeb.Features.Add(new Guid("94c94ca6-b32f-4da9-a9e3-1f3d343d7ecb"), true);
-                                // The master URL is built from the root web's server-relative URL,
-                                // which ends in "/". Every subsite therefore points at the single
-                                // copy in the site collection gallery and not at a gallery of its
-                                // own.
-                                subWeb.CustomMasterUrl = serverRelativeUrl + "_catalogs/masterpage/" + "customMaster.master";
-                                subWeb.Update();
+                                using (subWeb)
+                                {
+                                    subWeb.Features.Add(new Guid("94c94ca6-b32f-4da9-a9e3-1f3d343d7ecb"), true);
+                                    // The master URL is built from the root web's server-relative URL,
+                                    // which ends in "/". Every subsite therefore points at the single
+                                    // copy in the site collection gallery and not at a gallery of its
+                                    // own.
+                                    subWeb.CustomMasterUrl = serverRelativeUrl + "_catalogs/masterpage/" + "customMaster.master";
+                                    subWeb.Update();
+                                }
                             }
                         }
                     }
@@ -186,11 +189,14 @@ namespace AccountName.SP13.ProjectName.Features.Feature1
                         //set the master page of all the site and sub sites to the OOTB seatle.master
                         foreach (SPWeb subWeb in site.AllWebs)
                         {
-                            // Deactivation resets CustomMasterUrl only and does not deactivate the
-                            // companion features that activation added.
-                            subWeb.CustomMasterUrl = serverRelativeUrl + "_catalogs/masterpage/" + "seattle.master";
-                            subWeb.SiteLogoUrl = string.Empty;
-                            subWeb.Update();
+                            using (subWeb)
+                            {
+                                // Deactivation resets CustomMasterUrl only and does not deactivate the
+                                // companion features that activation added.
+                                subWeb.CustomMasterUrl = serverRelativeUrl + "_catalogs/masterpage/" + "seattle.master";
+                                subWeb.SiteLogoUrl = string.Empty;
+                                subWeb.Update();
+                            }
                         }
                     }
                 });

@@ -50,6 +50,7 @@ public class Feature1EventReceiverTests
         Assert.Equal("pages/home.aspx", site.RootWeb.RootFolder.WelcomePage);
         Assert.NotNull(site.Features[SiteFeature]);
         Assert.Equal(2, site.AllWebs.Count);
+        Assert.True(site.AllWebs[1].IsDisposed);
         foreach (SPWeb web in site.AllWebs)
         {
             Assert.NotNull(web.Features[WebFeature]);
@@ -102,6 +103,7 @@ public class Feature1EventReceiverTests
         receiver.FeatureDeactivating(properties);
 
         Assert.NotNull(site.Features[SiteFeature]);
+        Assert.True(site.AllWebs[1].IsDisposed);
         foreach (SPWeb web in site.AllWebs)
         {
             Assert.Equal("/sites/brand/_catalogs/masterpage/seattle.master", web.CustomMasterUrl);

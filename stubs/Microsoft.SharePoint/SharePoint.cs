@@ -64,15 +64,32 @@ namespace Microsoft.SharePoint
         public SPWeb OpenWeb() { return RootWeb; }
     }
 
-    /// <summary>The root web first, then each subweb.</summary>
-    public class SPWebCollection : List<SPWeb>
+    /// <summary>The root web first, then each subweb. Each web that an enumeration hands out is open
+    /// until its caller disposes it.</summary>
+    public class SPWebCollection : IEnumerable<SPWeb>
     {
+        private readonly List<SPWeb> webs = new List<SPWeb>();
+
+        public int Count { get { return webs.Count; } }
+        public SPWeb this[int index] { get { return webs[index]; } }
+
         public SPWeb Add(string serverRelativeUrl)
         {
             var web = new SPWeb(serverRelativeUrl);
-            Add(web);
+            webs.Add(web);
             return web;
         }
+
+        public IEnumerator<SPWeb> GetEnumerator()
+        {
+            foreach (var web in webs)
+            {
+                web.IsDisposed = false;
+                yield return web;
+            }
+        }
+
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
     public class SPWeb : IDisposable
@@ -104,7 +121,9 @@ namespace Microsoft.SharePoint
         /// <summary>All is in memory: there is nothing to store.</summary>
         public void Update() { }
 
-        public void Dispose() { }
+        public bool IsDisposed { get; internal set; }
+
+        public void Dispose() { IsDisposed = true; }
     }
 
     public class SPList
