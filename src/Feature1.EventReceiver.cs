@@ -64,8 +64,7 @@ namespace AccountName.SP13.ProjectName.Features.Feature1
 
                                 foreach (var file in filesToUpdate)
                                 {
-                                    var fileToUpdate = file;
-                                    ids.Add(fileToUpdate.UniqueId);
+                                    ids.Add(file.UniqueId);
                                 }
 
                                 // Files are re-fetched by UniqueId after the first pass so that
