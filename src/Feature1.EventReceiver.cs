@@ -14,7 +14,7 @@ namespace AccountName.SP13.ProjectName.Features.Feature1
     [Guid("7bcda564-7dd6-4cf6-b127-b8061860ccc3")]
     public class Feature1EventReceiver : SPFeatureReceiver
     {
-        #region Feature Device - FeatureActivated
+        #region Feature Activation
         /// <summary>
         /// This method is triggered when the feature is enabled or 
         /// when the feature activation is triggered. It deploys 
@@ -185,7 +185,7 @@ namespace AccountName.SP13.ProjectName.Features.Feature1
                         if (!serverRelativeUrl.EndsWith("/"))
                             serverRelativeUrl += "/";
 
-                        //set the master page of all the site and sub sites to the OOTB seatle.master
+                        //set the master page of all the site and sub sites to the OOTB seattle.master
                         foreach (SPWeb subWeb in site.AllWebs)
                         {
                             using (subWeb)
